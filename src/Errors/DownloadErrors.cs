@@ -1,0 +1,11 @@
+namespace Torlalor.UpdateManager.Errors
+{
+    public enum DownloadErrors
+    {
+        DownloadErrorNotEnoughSpace = 200,
+        DownloadEnvironmentError,
+        DownloadErrFileDoesNotExist,
+        DownloadErrHashMissmatch,
+        DownloadErrAssociatedFile
+    }
+}

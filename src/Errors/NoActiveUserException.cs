@@ -1,0 +1,11 @@
+using System;
+
+namespace Torlalor.UpdateManager.Errors
+{
+    public class NoActiveUserException : Exception
+    {
+        public NoActiveUserException(String message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Torlalor.UpdateManager.Errors
+{
+    public enum UpdateManagerErrors
+    {
+        UMBootStrapperProcessStartError = 400
+    }
+}

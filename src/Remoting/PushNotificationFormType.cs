@@ -1,0 +1,13 @@
+namespace Torlalor.UpdateManager.Remoting
+{
+    public enum PushNotificationFormType
+    {
+        NotificationNoPostPoneAllowedType,
+        NotificationCanPostponeType,
+        NotificationPostPoneLimitReachedType,
+        NotificationForceDateReachedType,
+        NotificationNoDatePostPoneLimitType,
+        NotificationNoForceAfterDateSetType,
+        NotificationNormalType
+    }
+}

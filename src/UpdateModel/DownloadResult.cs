@@ -1,0 +1,9 @@
+namespace Torlalor.UpdateManager.UpdateModel
+{
+    public enum DownloadResult
+    {
+        Unknown,
+        DownloadComplete,
+        NoSpaceAvailableForDownload
+    }
+}

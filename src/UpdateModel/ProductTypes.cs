@@ -1,0 +1,8 @@
+namespace Torlalor.UpdateManager.UpdateModel
+{
+    public enum ProductTypes
+    {
+        Application,
+        SelfUpdate
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torlalor.UpdateManager.UpdateModel
+{
+    public enum UpdateLocation
+    {
+        Server,
+        NetworkDrive
+    }
+}

@@ -1,0 +1,12 @@
+namespace Torlalor.UpdateManager.UpdateModel
+{
+    public enum UpdateType
+    {
+        Application,
+        Content,
+        FirmwarePush,
+        FirmwarePull,
+        WorkflowsPush,
+        WorkflowsPull
+    }
+}

@@ -1,0 +1,9 @@
+namespace Torlalor.UpdateManager.UpdateProcess
+{
+    public enum ProxyMode
+    {
+        NONE,
+        SYSTEMPROXY,
+        CUSTOMPROXY
+    }
+}

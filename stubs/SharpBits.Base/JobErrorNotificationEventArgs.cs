@@ -1,0 +1,7 @@
+// Stands in for the SharpBITS library and the Windows BITS service, which these machines lack.
+namespace SharpBits.Base
+{
+    public class JobErrorNotificationEventArgs : JobNotificationEventArgs
+    {
+    }
+}

@@ -1,0 +1,8 @@
+// Stands in for the SharpBITS library and the Windows BITS service, which these machines lack.
+namespace SharpBits.Base
+{
+    public enum JobType
+    {
+        Download
+    }
+}
