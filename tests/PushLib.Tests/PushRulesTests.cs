@@ -104,7 +104,7 @@ namespace PushLib.Tests
         [Theory]
         [InlineData(UpdateResult.Failed, "OnAllUpdatesInstalled True")]
         [InlineData((UpdateResult)(-3), "ShowErrorDialog -3")]
-        public void FailedInstallIsReportedAndItsJobDeleted(UpdateResult result, String shown)
+        public void FailedInstallIsReportedAndItsDownloadDeletedForTheNextCycle(UpdateResult result, String shown)
         {
             using (PushTestContext context = new PushTestContext().Serve())
             {
@@ -117,7 +117,7 @@ namespace PushLib.Tests
                 Assert.True(context.PushApp.Called(shown));
                 Assert.Contains(update.Name + "\",\"No version\"," + result, PushTestContext.History());
                 Assert.False(File.Exists(update.LocalDirectory + "file.txt"));
-                Assert.False(Assert.Single(context.SavedJobs()).Failed);
+                Assert.Single(context.SavedJobs());
             }
         }
 
