@@ -9,7 +9,8 @@ namespace SharpBits.Base
 {
     public class BitsJob : IDisposable
     {
-        // the service picks a queued job up a moment after it is resumed
+        // the service picks a queued job up a moment after it is resumed (PushManager starts to wait
+        // for the job's events only once Resume() has returned)
         private const Int32 QueueDelay = 500;
 
         private readonly List<KeyValuePair<String, String>> _files;
