@@ -102,11 +102,6 @@ namespace PushLib.Tests
             }
         }
 
-        public List<Update> Installed()
-        {
-            return this.Installer.Installed;
-        }
-
         public String ServerLog()
         {
             String path = Path.Combine(this.ServerFolder, "installLogs.csv");
