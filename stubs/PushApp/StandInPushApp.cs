@@ -105,7 +105,7 @@ namespace Torlalor.UpdateManager.PushApp
 
         public Boolean PushUpdateApplies(Update update)
         {
-            return this.ReadUpdates().Contains(update);
+            return UpdateProvider.AddPrerequisites(this.ReadUpdates()).Contains(update);
         }
 
         public void CopyFromNetwork(String source, String destination)
