@@ -69,6 +69,24 @@ namespace PushLib.Tests
         }
 
         [Fact]
+        public void PrerequisitePushedOnlyInsideItsUpdateIsInstalledFirstAndLogged()
+        {
+            using (PushTestContext context = new PushTestContext().Serve())
+            {
+                Update prerequisite = context.AddUpdate(new Update());
+                context.PushApp.Updates.Remove(prerequisite);
+                Update update = context.AddUpdate(new Update());
+                update.Prerequisites.Add(prerequisite);
+
+                context.RunCycle();
+
+                Assert.Equal(new[] { prerequisite, update }, context.Installer.Installed);
+                Assert.Contains(prerequisite.Name, PushTestContext.History());
+                Assert.Contains(update.Name, PushTestContext.History());
+            }
+        }
+
+        [Fact]
         public void SelfUpdateIsStartedAndWrittenToTheHistoryUnderTheUpdateManagersTitle()
         {
             using (PushTestContext context = new PushTestContext().Serve())

@@ -66,7 +66,7 @@ namespace PushLib.Tests
 
         public Boolean PushUpdateApplies(Update update)
         {
-            return this.Updates.Contains(update);
+            return UpdateProvider.AddPrerequisites(this.Updates).Contains(update);
         }
 
         public void CopyFromNetwork(String source, String destination)
