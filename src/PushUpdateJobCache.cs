@@ -42,6 +42,7 @@ namespace Torlalor.UpdateManager.PushLib
                     using (MemoryStream memoryStream = new MemoryStream(fileBuffer))
                     {
                         IFormatter formatter = new BinaryFormatter();
+                        formatter.Binder = new PushUpdateJobBinder();
                         while (memoryStream.Position != memoryStream.Length)
                         {
                             Object deserializedObject = formatter.Deserialize(memoryStream);
