@@ -861,12 +861,12 @@ namespace Torlalor.UpdateManager.PushLib
                     throw new ErrorException((int)UpdateManager.Errors.DownloadErrors.DownloadErrorNotEnoughSpace);
                 }
 
-                // 	Create local directory under Programdata folder and give full rights to all users
+                // 	Create local directory under Programdata folder and give read rights to all users
                 var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 var account = sid.Translate(typeof(NTAccount)) as NTAccount;
                 string everyone = account.Value;
                 var AccessRule = new DirectorySecurity();
-                AccessRule.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.FullControl,
+                AccessRule.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadAndExecute,
                     AccessControlType.Allow));
 
                 var directoryInfo = new DirectoryInfo(job.Update.LocalDirectory);
