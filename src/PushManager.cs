@@ -498,7 +498,6 @@ namespace Torlalor.UpdateManager.PushLib
                     Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.NOT_ENOUGH_SPACE_TO_DOWNLOAD));
                     Logger.DefaultInstance.TryLog(this, exception);
                     m_pushAppInstance.ShowErrorReminderDialog((int)UpdateManager.Errors.PushErrors.PushErrorUnableCreDownDir);
-                    NormalizeCollection(o);
                     status = false;
                 }
                 if (status == true)
@@ -516,7 +515,6 @@ namespace Torlalor.UpdateManager.PushLib
                         Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.UNABLE_TO_DOWNLOAD_APP));
                         Logger.DefaultInstance.TryLog(this, ex);
                         m_pushAppInstance.ShowErrorReminderDialog((int)UpdateManager.Errors.PushErrors.PushDownloadErr);
-                        NormalizeCollection(o);
                         networkIsUm = false;
                     }
 

@@ -36,17 +36,27 @@ namespace PushLib.Tests
             }
         }
 
-        [Fact]
-        public void NetworkDriveUpdateIsCopiedThroughThePushAppAndInstalled()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void NetworkDriveUpdateIsCopiedThroughThePushAppAndInstalledOrKeptWhenTheCopyFails(Boolean copyFails)
         {
             using (PushTestContext context = new PushTestContext().Serve())
             {
                 Update update = context.AddUpdate(new Update { UpdateLocation = UpdateLocation.NetworkDrive, IsOnNetworkDrive = true });
+                if (copyFails)
+                {
+                    File.Delete(update.Files[0].Location);
+                }
+                Thread cycle = new Thread(() => context.RunCycle());
+                cycle.IsBackground = true;
 
-                context.RunCycle();
+                cycle.Start();
 
+                Assert.True(cycle.Join(TimeSpan.FromSeconds(60)));
                 Assert.True(context.PushApp.Called("CopyFromNetwork"));
-                Assert.Equal(new[] { update }, context.Installer.Installed);
+                Assert.Equal(copyFails ? new Update[0] : new[] { update }, context.Installer.Installed);
+                Assert.Equal(copyFails, context.SavedJobs().Count == 1);
             }
         }
 
