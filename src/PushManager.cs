@@ -333,17 +333,16 @@ namespace Torlalor.UpdateManager.PushLib
                         try
                         {
                             m_pushAppInstance.ExitPushUI();
+                            IDisposable disposableRef = m_pushAppInstance as IDisposable;
+                            if (disposableRef != null)
+                            {
+                                disposableRef.Dispose();
+                            }
                         }
                         catch (Exception ex1)
                         {
                             Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.TERMINATE_PUSH_APP_EXCEPTION));
                             Logger.DefaultInstance.TryLog(this, ex1);
-                            throw new InvalidOperationException(LogMessages.GetLogMessage(LogMessages.PUSH_APP_RELEASED_FROM_PM_FAILED));
-                        }
-                        IDisposable disposableRef = m_pushAppInstance as IDisposable;
-                        if (disposableRef != null)
-                        {
-                            disposableRef.Dispose();
                         }
                         m_pushAppInstance = null;
                     }
@@ -1748,11 +1747,20 @@ namespace Torlalor.UpdateManager.PushLib
         {
             while (!(ShouldStop))
             {
-                if (m_pushAppInstance == null)
+                IPushApp pushApp = m_pushAppInstance;
+                if (pushApp == null)
                 {
                     break;
                 }
-                m_pushAppInstance.Ping();
+                try
+                {
+                    pushApp.Ping();
+                }
+                catch (Exception ex)
+                {
+                    Logger.DefaultInstance.TryLog(this, ex);
+                    break;
+                }
                 Thread.Sleep(60000);
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Windows.Forms;
@@ -98,6 +99,30 @@ namespace PushLib.Tests
                 Assert.Equal(installed, context.PushApp.Called("CloseProductRunningDialog"));
                 Assert.Equal(installed, context.Installer.Installed.Count == 1);
                 Assert.Equal(jobKept, context.SavedJobs().Count == 1);
+            }
+        }
+
+        [Theory]
+        [InlineData("Ping")]
+        [InlineData("ExitPushUI")]
+        [InlineData("Dispose")]
+        public void PushAppThatFailsTheHeartbeatOrTheClosingLeavesTheCycleDoneAndSaved(String failingCall)
+        {
+            using (PushTestContext context = new PushTestContext().Serve())
+            {
+                Update update = context.AddUpdate(new Update());
+                update.PushInformation.NotifyUser = true;
+                context.PushApp.NotificationAnswer = DialogResult.No;
+                context.PushApp.FailingCall = failingCall;
+                List<Object> unhandled = new List<Object>();
+                UnhandledExceptionEventHandler record = (sender, e) => unhandled.Add(e.ExceptionObject);
+                AppDomain.CurrentDomain.UnhandledException += record;
+
+                context.RunCycle();
+                AppDomain.CurrentDomain.UnhandledException -= record;
+
+                Assert.Equal(1, Assert.Single(context.SavedJobs()).PostponeCount);
+                Assert.Empty(unhandled);
             }
         }
 

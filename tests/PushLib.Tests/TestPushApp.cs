@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Remoting;
 using System.Windows.Forms;
 
 using Torlalor.UpdateManager.Remoting;
@@ -19,6 +20,7 @@ namespace PushLib.Tests
         public DialogResult NotificationAnswer { get; set; }
         public DialogResult ProductRunningAnswer { get; set; }
         public Int32 NotifiedPostponeCount { get; private set; }
+        public String FailingCall { get; set; }
 
         public TestPushApp()
         {
@@ -35,6 +37,10 @@ namespace PushLib.Tests
             lock (this.Calls)
             {
                 this.Calls.Add(call);
+            }
+            if (call == this.FailingCall)
+            {
+                throw new RemotingException(call);
             }
         }
 
@@ -162,6 +168,7 @@ namespace PushLib.Tests
 
         public void Ping()
         {
+            this.Record("Ping");
         }
 
         public void ExitPushUI()
@@ -171,6 +178,7 @@ namespace PushLib.Tests
 
         public void Dispose()
         {
+            this.Record("Dispose");
         }
 
         public override Object InitializeLifetimeService()
