@@ -888,6 +888,7 @@ namespace Torlalor.UpdateManager.PushLib
                 else
                 {
                     // Start the download of the update
+                    m_workerComplete.Reset();
                     IsDownloading = true;
                     ShouldCancelDwnLoading = false;
                     CurrentBitsJob = bitsJob;
@@ -915,7 +916,6 @@ namespace Torlalor.UpdateManager.PushLib
                             status = false;
                             ShouldCancelDwnLoading = false;
                             IsDownloading = false;
-                            m_workerComplete.Set();
                         }
                         else
                         {
@@ -948,6 +948,7 @@ namespace Torlalor.UpdateManager.PushLib
                             }
                         }
                     }
+                    m_workerComplete.Set();
                 }
             }
 

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
+using Torlalor.UpdateManager.Errors;
 using Torlalor.UpdateManager.PushLib;
 using Torlalor.UpdateManager.UpdateModel;
 using Torlalor.UpdateManager.Utilities;
@@ -197,6 +198,34 @@ namespace PushLib.Tests
             finally
             {
                 silentServer.Stop();
+            }
+        }
+
+        [Fact]
+        public void StopThatArrivesAsTheDownloadFailsReturns()
+        {
+            using (PushTestContext context = new PushTestContext().Serve())
+            using (PushManager manager = new PushManager(context.Installer))
+            {
+                Update update = context.AddUpdate(new Update());
+                File.Delete(update.Files[0].Location);
+                Thread stop = new Thread(manager.StopPushDownload);
+                stop.IsBackground = true;
+                context.PushApp.OnCall = call =>
+                {
+                    if (call == "ShowErrorReminderDialog " + (Int32)DownloadErrors.DownloadEnvironmentError)
+                    {
+                        // the service asks for the stop while the download's error is shown
+                        stop.Start();
+                        Thread.Sleep(1000);
+                    }
+                };
+                manager.Initialize();
+
+                manager.Process();
+
+                Assert.True(stop.Join(TimeSpan.FromSeconds(10)));
+                Assert.Empty(context.Installer.Installed);
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Remoting;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 
@@ -113,7 +114,13 @@ namespace PushLib.Tests
                 Update update = context.AddUpdate(new Update());
                 update.PushInformation.NotifyUser = true;
                 context.PushApp.NotificationAnswer = DialogResult.No;
-                context.PushApp.FailingCall = failingCall;
+                context.PushApp.OnCall = call =>
+                {
+                    if (call == failingCall)
+                    {
+                        throw new RemotingException(call);
+                    }
+                };
                 List<Object> unhandled = new List<Object>();
                 UnhandledExceptionEventHandler record = (sender, e) => unhandled.Add(e.ExceptionObject);
                 AppDomain.CurrentDomain.UnhandledException += record;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.Remoting;
 using System.Windows.Forms;
 
 using Torlalor.UpdateManager.Remoting;
@@ -20,7 +19,7 @@ namespace PushLib.Tests
         public DialogResult NotificationAnswer { get; set; }
         public DialogResult ProductRunningAnswer { get; set; }
         public Int32 NotifiedPostponeCount { get; private set; }
-        public String FailingCall { get; set; }
+        public Action<String> OnCall { get; set; }
 
         public TestPushApp()
         {
@@ -38,9 +37,9 @@ namespace PushLib.Tests
             {
                 this.Calls.Add(call);
             }
-            if (call == this.FailingCall)
+            if (this.OnCall != null)
             {
-                throw new RemotingException(call);
+                this.OnCall(call);
             }
         }
 
