@@ -1785,50 +1785,47 @@ namespace Torlalor.UpdateManager.PushLib
         {
             try
             {
-                using (currentJob)
+                // If the job has the prerequisite then add it to the bottom of the cache
+                if (currentJob.Update.IsPrerequisite)
                 {
-                    // If the job has the prerequisite then add it to the bottom of the cache
-                    if (currentJob.Update.IsPrerequisite)
+                    for (int i = 0; i < updateCollection.Count - 1; i++)
                     {
-                        for (int i = 0; i < updateCollection.Count - 1; i++)
+                        PushUpdateJob iterateJob = updateCollection[i];
+                        if ((iterateJob.Update != null) && (iterateJob.Update.Prerequisites != null) && (iterateJob.Update.Prerequisites.Count > 0))
                         {
-                            PushUpdateJob iterateJob = updateCollection[i];
-                            if ((iterateJob.Update != null) && (iterateJob.Update.Prerequisites != null) && (iterateJob.Update.Prerequisites.Count > 0))
+                            bool hasRelation = false;
+                            foreach (string prerequisiteId in iterateJob.Update.PrerequisitesId)
                             {
-                                bool hasRelation = false;
-                                foreach (string prerequisiteId in iterateJob.Update.PrerequisitesId)
+                                if ((prerequisiteId != null) && (prerequisiteId == currentJob.Update.UpdateId))
                                 {
-                                    if ((prerequisiteId != null) && (prerequisiteId == currentJob.Update.UpdateId))
-                                    {
-                                        hasRelation = true;
-                                        break;
-                                    }
+                                    hasRelation = true;
+                                    break;
+                                }
 
-                                }
-                                if (hasRelation)
-                                {
-                                    NormailizePrerequisitesCollection(iterateJob, currentJob, updateCollection);
-                                }
+                            }
+                            if (hasRelation)
+                            {
+                                NormailizePrerequisitesCollection(iterateJob, currentJob, updateCollection);
                             }
                         }
                     }
-                        // Normalize updates if Prerequisites of the update is present 
-                    // If the prerequisite doesn't found then simply add it to the bottom on the cache
-                    else if ((currentJob.Update.Prerequisites != null) && (currentJob.Update.Prerequisites.Count > 0))
+                }
+                    // Normalize updates if Prerequisites of the update is present 
+                // If the prerequisite doesn't found then simply add it to the bottom on the cache
+                else if ((currentJob.Update.Prerequisites != null) && (currentJob.Update.Prerequisites.Count > 0))
+                {
+                    foreach (string prerequisites in currentJob.Update.PrerequisitesId)
                     {
-                        foreach (string prerequisites in currentJob.Update.PrerequisitesId)
+                        if (prerequisites != null)
                         {
-                            if (prerequisites != null)
+                            for (int i = 0; i < updateCollection.Count; i++)
                             {
-                                for (int i = 0; i < updateCollection.Count; i++)
+                                PushUpdateJob job = updateCollection[i];
+                                if ((job.Update.IsPrerequisite) && (prerequisites == updateCollection[i].Update.UpdateId))
                                 {
-                                    PushUpdateJob job = updateCollection[i];
-                                    if ((job.Update.IsPrerequisite) && (prerequisites == updateCollection[i].Update.UpdateId))
-                                    {
-                                        m_pushCollection.Remove(currentJob);
-                                        m_pushCollection.Add(currentJob);
-                                        break;
-                                    }
+                                    m_pushCollection.Remove(currentJob);
+                                    m_pushCollection.Add(currentJob);
+                                    break;
                                 }
                             }
                         }

@@ -7,6 +7,8 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
+using SharpBits.Base;
+
 using Torlalor.UpdateManager.Errors;
 using Torlalor.UpdateManager.PushLib;
 using Torlalor.UpdateManager.UpdateModel;
@@ -94,6 +96,30 @@ namespace PushLib.Tests
                 Assert.Equal(new[] { prerequisite, update }, context.Installer.Installed);
                 Assert.Contains(prerequisite.Name, PushTestContext.History());
                 Assert.Contains(update.Name, PushTestContext.History());
+            }
+        }
+
+        [Fact]
+        public void DownloadBegunBeforeARestartIsTakenUpAfterItsPrerequisite()
+        {
+            using (PushTestContext context = new PushTestContext().Serve())
+            {
+                Update prerequisite = context.AddUpdate(new Update());
+                Update update = context.AddUpdate(new Update());
+                update.Prerequisites.Add(prerequisite);
+                update.PrerequisitesId.Add(prerequisite.UpdateId);
+                BitsJob download = new BitsManager().CreateJob(update.Name, JobType.Download);
+                download.AddFile(update.Files[0].Location, update.LocalDirectory + "file.txt");
+                download.NotificationFlags = NotificationFlags.JobTransferred | NotificationFlags.JobErrorOccured;
+                context.Seed(new PushUpdateJob(update) { BitsJobId = download.JobId });
+
+                context.RunCycle();
+
+                Assert.Equal(new[] { prerequisite, update }, context.Installer.Installed);
+                using (BitsJobs jobs = new BitsManager().EnumJobs())
+                {
+                    Assert.False(jobs.ContainsKey(download.JobId));
+                }
             }
         }
 
