@@ -2046,7 +2046,7 @@ namespace Torlalor.UpdateManager.PushLib
                 {
                     Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.NOTIFY_USER_FALSE) + job.Update.Name);
                     shouldContinue = false;
-                    shouldContinue = false;
+                    shouldRetry = false;
 
                     job.InstallAttempts++;
                     if (job.InstallAttempts >= 3)

@@ -84,7 +84,7 @@ namespace PushLib.Tests
         [Theory]
         [InlineData(true, DialogResult.Cancel, false, true)]
         [InlineData(true, DialogResult.OK, true, false)]
-        [InlineData(false, DialogResult.None, false, false)]
+        [InlineData(false, DialogResult.None, false, true)]
         public void RunningProductIsClosedThroughTheUserOrTheUpdateWaits(Boolean notifyUser, DialogResult answer, Boolean installed, Boolean jobKept)
         {
             using (PushTestContext context = new PushTestContext().Serve())
