@@ -276,7 +276,6 @@ namespace Torlalor.UpdateManager.PushLib
                             {
                                 Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.NO_UPDATES_AVAILABLE));
                                 shouldProcess = false;
-                                throw new  ErrorException((int)UpdateManager.Errors.PushErrors.PushCheckUpdatesErr);
                             }
                             else
                             {
