@@ -45,7 +45,6 @@ namespace Torlalor.UpdateManager.Utilities
         public const String NO_UPDATES_AVAILABLE = "No updates available.";
         public const String PA_EXCEPTION_WHEN_STARTED = "The PushApp threw an exception when started.";
         public const String PROD_NOT_DOWNLOAD = "Product not downloaded.";
-        public const String PUSH_APP_RELEASED_FROM_PM_FAILED = "Releasing the PushApp from the push manager failed.";
         public const String PUSH_MANAGER_NOT_INITED = "The push manager is not initialized.";
         public const String PUSH_MANAGER_RUNNING = "The push manager is running.";
         public const String PUSH_MANAGER_STOPPED = "The push manager is stopped.";
