@@ -2058,7 +2058,7 @@ namespace Torlalor.UpdateManager.PushLib
                             destroyedUpdatesList.Add(job.Update);
                             if (m_pushCollection.Contains(job))
                             {
-                                Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.NOTIFY_REMOVE_MYonsD) + job.Update.Name);
+                                Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.REMOVE_JOB_FROM_COLLECTION) + job.Update.Name);
                                 m_pushCollection.Remove(job);
                             }
                         }
@@ -2066,7 +2066,7 @@ namespace Torlalor.UpdateManager.PushLib
                         {
                             if (m_pushCollection.Contains(job))
                             {
-                                Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.NOTIFY_REMOVE_MYonsD) + job.Update.Name);
+                                Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.REMOVE_JOB_FROM_COLLECTION) + job.Update.Name);
                                 m_pushCollection.Remove(job);
                             }
                         }

@@ -36,7 +36,7 @@ namespace Torlalor.UpdateManager.Utilities
         public const String LOGGED_UPDATE_ERROR_REMINDER = "Logged the update error reminder.";
         public const String NORMALISE_COLL_EX = "Exception normalising the push collection.";
         public const String NORMALIZE_EX_AOOR = "Index out of range normalizing the push collection.";
-        public const String NOTIFY_REMOVE_MYonsD = "Removing the job from the push collection: ";
+        public const String REMOVE_JOB_FROM_COLLECTION = "Removing the job from the push collection: ";
         public const String NOTIFY_USER_FALSE = "Product is running and the user is not notified: ";
         public const String NOT_ENOUGH_SPACE_TO_DOWNLOAD = "Not enough space to download.";
         public const String NO_ACTIVE_USER_ON_MACHINE = "No active user on the machine.";
