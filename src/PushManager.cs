@@ -31,12 +31,12 @@ namespace Torlalor.UpdateManager.PushLib
         {
             try
             {
-                m_autoResetEvent = new ManualResetEvent(false);
+                m_downloadEvent = new ManualResetEvent(false);
                 m_workerComplete = new ManualResetEvent(false);
                 m_processLock = new object();
                 m_currentlyProcessing = false;
 
-                m_updatesInstalling = installer;
+                m_updateInstaller = installer;
                 m_pushAppInstance = null;
                 m_workingIndex = 0;
 
@@ -324,7 +324,7 @@ namespace Torlalor.UpdateManager.PushLib
                 }
                 finally
                 {
-                    m_autoResetEvent.Reset();
+                    m_downloadEvent.Reset();
                     CurrentlyProcessing = false;
                     ShouldStop = true;
                     if (m_pushAppInstance != null)
@@ -697,9 +697,9 @@ namespace Torlalor.UpdateManager.PushLib
             if (IsDownloading)
             {
                 ShouldCancelDwnLoading = true;
-                m_autoResetEvent.Set();
+                m_downloadEvent.Set();
                 m_workerComplete.WaitOne();
-                m_autoResetEvent.Reset();
+                m_downloadEvent.Reset();
             }
         }
 
@@ -899,8 +899,8 @@ namespace Torlalor.UpdateManager.PushLib
                     int errorCount = 0;
                     while (!(loopedOnObject))
                     {
-                        m_autoResetEvent.Reset();
-                        m_autoResetEvent.WaitOne(60000, false);
+                        m_downloadEvent.Reset();
+                        m_downloadEvent.WaitOne(60000, false);
 
                         // Check if we got a request to cancel the currently running job
                         if (ShouldCancelDwnLoading)
@@ -957,11 +957,11 @@ namespace Torlalor.UpdateManager.PushLib
                 if (result != 0)
                 {
                     status = false;
-                    m_changedUpdate = new UpdateManagerInstallationLogs();
-                    if ((m_changedUpdate != null) && (m_pushAppInstance != null))
+                    m_installationLogs = new UpdateManagerInstallationLogs();
+                    if ((m_installationLogs != null) && (m_pushAppInstance != null))
                     {
                         string productName = m_pushAppInstance.GetProductName(job.Update.ProductId);
-                        m_changedUpdate.WriteInstallationLogsOnServer(job.Update, productName, false, true, true);
+                        m_installationLogs.WriteInstallationLogsOnServer(job.Update, productName, false, true, true);
                     }
                     break;
                 }
@@ -1262,14 +1262,14 @@ namespace Torlalor.UpdateManager.PushLib
         private void OnJobError(object sender, JobErrorNotificationEventArgs e)
         {
             Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.JOB_ERROR_EVENT));
-            m_autoResetEvent.Set();
+            m_downloadEvent.Set();
         }
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void OnJobTransferred(object sender, JobNotificationEventArgs e)
         {
             Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.JOB_TRANSFERRED_EVENT));
-            m_autoResetEvent.Set();
+            m_downloadEvent.Set();
         }
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -1433,7 +1433,7 @@ namespace Torlalor.UpdateManager.PushLib
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void InstallUpdateManager(PushUpdateJob job)
         {
-            bool updateStarted = m_updatesInstalling.StartSelfUpdate(job.Update, -1);
+            bool updateStarted = m_updateInstaller.StartSelfUpdate(job.Update, -1);
             Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.SELF_UPDATE_FINISHED_ATTEMPT));
             if (updateStarted)
             {
@@ -1628,11 +1628,11 @@ namespace Torlalor.UpdateManager.PushLib
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void WriteInstallationLogsOnServer(Update update, bool autoInstall, bool pushInstall)
         {
-            m_changedUpdate = new UpdateManagerInstallationLogs();
-            if ((m_changedUpdate != null) && (m_pushAppInstance != null))
+            m_installationLogs = new UpdateManagerInstallationLogs();
+            if ((m_installationLogs != null) && (m_pushAppInstance != null))
             {
                 string productName = m_pushAppInstance.GetProductName(update.ProductId);
-                m_changedUpdate.WriteInstallationLogsOnServer(update, productName, autoInstall, pushInstall, false);
+                m_installationLogs.WriteInstallationLogsOnServer(update, productName, autoInstall, pushInstall, false);
             }
         }
 
@@ -1897,7 +1897,7 @@ namespace Torlalor.UpdateManager.PushLib
             try
             {
                 int returnCode;
-                UpdateResult result = m_updatesInstalling.InstallUpdate(job.Update, out returnCode);
+                UpdateResult result = m_updateInstaller.InstallUpdate(job.Update, out returnCode);
                 job.Update.UpdateResult = result;
                 if (job.Update is ExecutableUpdate)
                 {
@@ -2110,8 +2110,8 @@ namespace Torlalor.UpdateManager.PushLib
 		// BITS manager
 		private BitsManager m_bitsManager;
 
-		// Event that monitors if the temporary job was started
-		private ManualResetEvent m_autoResetEvent;
+		// Event that wakes the download loop: BITS job events and stop requests
+		private ManualResetEvent m_downloadEvent;
 
 		// Event that monitors if the temporary job was finished
 		private ManualResetEvent m_workerComplete;
@@ -2129,7 +2129,7 @@ namespace Torlalor.UpdateManager.PushLib
 
 		// Communication classes
 		private IPushApp m_pushAppInstance;
-		private IUpdateInstaller m_updatesInstalling;
+		private IUpdateInstaller m_updateInstaller;
         
         // Holds the current push frequency depending on what update server specifes
 		private TimeSpan m_pushFrequency;
@@ -2141,7 +2141,7 @@ namespace Torlalor.UpdateManager.PushLib
 
 		//Instances
 		//Update Manager instance for writing installLogs.csv.
-		private UpdateManagerInstallationLogs m_changedUpdate = null;
+		private UpdateManagerInstallationLogs m_installationLogs = null;
 		private DialogResult m_dlgProductRunningResult;
         #endregion
     }
