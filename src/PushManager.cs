@@ -147,12 +147,12 @@ namespace Torlalor.UpdateManager.PushLib
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void RaisePushDelayRequested(TimeSpan delayIntervalInMinutes)
+        private void RaisePushDelayRequested(TimeSpan delay)
         {
             EventHandler<PushDelayRequestedEventArgs> handler = m_evtPushDelayRequested;
             if (handler != null)
             {
-                handler(this, new PushDelayRequestedEventArgs(delayIntervalInMinutes));
+                handler(this, new PushDelayRequestedEventArgs(delay));
             }
         }
 
@@ -459,7 +459,7 @@ namespace Torlalor.UpdateManager.PushLib
         private bool DownloadAndVerify(PushUpdateJob o)
         {
             bool status = true;
-            bool networkIsUm = false;
+            bool filesCopied = false;
             Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.INITIATE_NETWORK_COPY));
             //Ensure there is enough space to put necessary recovery
             DirectoryInfo downloadDir = new DirectoryInfo(UpdateManagerConstants.DownloadDirectory);
@@ -478,17 +478,17 @@ namespace Torlalor.UpdateManager.PushLib
                     var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                     var account = sid.Translate(typeof (NTAccount)) as NTAccount;
                     string everyone = account.Value;
-                    var AccessRule = new DirectorySecurity();
-                    AccessRule.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.FullControl,
+                    var directorySecurity = new DirectorySecurity();
+                    directorySecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.FullControl,
                         AccessControlType.Allow));
 
                     var directoryInfo = new DirectoryInfo(o.Update.LocalDirectory);
                     if (directoryInfo.Exists == false) {
-                        directoryInfo.Create(AccessRule);
+                        directoryInfo.Create(directorySecurity);
 			        }
                     else
 			        {
-			            directoryInfo.SetAccessControl(AccessRule);		
+			            directoryInfo.SetAccessControl(directorySecurity);		
 			        }
                 }
                 catch (Exception exception)
@@ -506,19 +506,19 @@ namespace Torlalor.UpdateManager.PushLib
                         {
                             m_pushAppInstance.CopyFromNetwork(file.Location, o.Update.LocalDirectory + file.FileName);
                         }
-                        networkIsUm = true;
+                        filesCopied = true;
                     }
                     catch (Exception ex)
                     {
                         Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.UNABLE_TO_DOWNLOAD_APP));
                         Logger.DefaultInstance.TryLog(this, ex);
                         m_pushAppInstance.ShowErrorReminderDialog((int)UpdateManager.Errors.PushErrors.PushDownloadErr);
-                        networkIsUm = false;
+                        filesCopied = false;
                     }
 
                 }
             }
-            return networkIsUm;
+            return filesCopied;
         }
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -563,24 +563,24 @@ namespace Torlalor.UpdateManager.PushLib
         {
             bool status = false;
             List<PushUpdateJob> updatesToProcess = new List<PushUpdateJob>();
-            List<Update> result = null, unprocessed = null, unprocessed2 =null, unprocessed3 =null;
+            List<Update> result = null, unprocessed = null, prerequisitesProcessed =null, osCompatible =null;
 
             try
             {
-                bool updatesAvailable = m_pushAppInstance.CanCheckForUpdates();
-                if (updatesAvailable)
+                bool canCheckForUpdates = m_pushAppInstance.CanCheckForUpdates();
+                if (canCheckForUpdates)
                 {
                     //Get and Merge the Updates
                     unprocessed = m_pushAppInstance.GetAvailablePushUpdates(out m_pushFrequency);
 
                     // Processing of Prerequisites
-                    unprocessed2 = UpdateProvider.ProcessPrerequisiteUpdates(unprocessed);
+                    prerequisitesProcessed = UpdateProvider.ProcessPrerequisiteUpdates(unprocessed);
 
                     //Filter OS compatible updates
-                    unprocessed3 = UpdateProvider.collectOSCompatibleUpdates(unprocessed2);
+                    osCompatible = UpdateProvider.collectOSCompatibleUpdates(prerequisitesProcessed);
                  
                     //ADD the prerequisites to the list && GENERATE ID's from here.
-                    result = UpdateProvider.AddPrerequisites(unprocessed3); 
+                    result = UpdateProvider.AddPrerequisites(osCompatible); 
                     
                     status = true;
                 }
@@ -861,17 +861,17 @@ namespace Torlalor.UpdateManager.PushLib
                 var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 var account = sid.Translate(typeof(NTAccount)) as NTAccount;
                 string everyone = account.Value;
-                var AccessRule = new DirectorySecurity();
-                AccessRule.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadAndExecute,
+                var directorySecurity = new DirectorySecurity();
+                directorySecurity.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.ReadAndExecute,
                     AccessControlType.Allow));
 
                 var directoryInfo = new DirectoryInfo(job.Update.LocalDirectory);
 			    if (directoryInfo.Exists == false) {
-                    directoryInfo.Create(AccessRule);
+                    directoryInfo.Create(directorySecurity);
 			    }
                 else
 			    {
-			        directoryInfo.SetAccessControl(AccessRule);		
+			        directoryInfo.SetAccessControl(directorySecurity);		
 			    }
 
                 //	Download remaining files
@@ -1474,17 +1474,17 @@ namespace Torlalor.UpdateManager.PushLib
 				m_foundLockedProduct = false;
 				if (job.Update != null)
 				{
-					foreach (string updateProduct in job.Update.PrerequisitesId)
+					foreach (string prerequisiteId in job.Update.PrerequisitesId)
 					{
-                        if (updateProduct != null)
+                        if (prerequisiteId != null)
                         {
                             if (consolidatedUpdatesList != null && consolidatedUpdatesList.Count > 0)
                             {
-                                foreach (Update updatesID in consolidatedUpdatesList)
+                                foreach (Update update in consolidatedUpdatesList)
                                 {
-                                    if ((updatesID != null) && (updateProduct == updatesID.UpdateId))
+                                    if ((update != null) && (prerequisiteId == update.UpdateId))
                                     {
-                                        Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage(LogMessages.IS_PRERQUISITE_UPDATE) + updateProduct);
+                                        Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage(LogMessages.IS_PRERQUISITE_UPDATE) + prerequisiteId);
                                         m_foundLockedProduct = true;
                                         break;
                                     }
@@ -1496,11 +1496,11 @@ namespace Torlalor.UpdateManager.PushLib
                             }
                             if (destroyedUpdatesList != null && destroyedUpdatesList.Count > 0)
                             {
-                                foreach (Update updatesID in destroyedUpdatesList)
+                                foreach (Update update in destroyedUpdatesList)
                                 {
-                                    if ((updatesID != null) && (updateProduct == updatesID.UpdateId))
+                                    if ((update != null) && (prerequisiteId == update.UpdateId))
                                     {
-                                        Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage(LogMessages.IS_DESTROYED_PREREQUISITE_UPDATE) + updateProduct);
+                                        Logger.DefaultInstance.TryLog(null, LogMessages.GetLogMessage(LogMessages.IS_DESTROYED_PREREQUISITE_UPDATE) + prerequisiteId);
                                         m_foundLockedProduct = true;
                                         break;
                                     }
@@ -1804,7 +1804,7 @@ namespace Torlalor.UpdateManager.PushLib
                             }
                             if (hasRelation)
                             {
-                                NormailizePrerequisitesCollection(iterateJob, currentJob, updateCollection);
+                                NormalizePrerequisitesCollection(iterateJob, currentJob, updateCollection);
                             }
                         }
                     }
@@ -1844,7 +1844,7 @@ namespace Torlalor.UpdateManager.PushLib
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void NormailizePrerequisitesCollection(PushUpdateJob currentJob, PushUpdateJob currentPushCollectionJob, PushUpdateJobCache updateCollection)
+        private void NormalizePrerequisitesCollection(PushUpdateJob currentJob, PushUpdateJob currentPushCollectionJob, PushUpdateJobCache updateCollection)
         {
             //If the Prerequisites is found in the cache then add it to the bottom of the cache
             foreach (string prerequisiteID in currentJob.Update.PrerequisitesId)
