@@ -1016,7 +1016,7 @@ namespace Torlalor.UpdateManager.PushLib
                 BitsError error = CurrentBitsJob.Error;
                 if (error != null)
                 {
-                    InsertIntoConsolidatedUpdatesList(job.Update);
+                    InsertIntoDownloadDestroyedUpdatesList(job.Update);
                     Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.UPDATE_DESTROYED) + job.Update.Name);
                     Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.ERROR_NO) + error.ErrorCode.ToString(CultureInfo.InvariantCulture));
                     Logger.DefaultInstance.TryLog(this, LogMessages.GetLogMessage(LogMessages.ERROR_DESC) + error.Description);
@@ -1478,9 +1478,9 @@ namespace Torlalor.UpdateManager.PushLib
 					{
                         if (prerequisiteId != null)
                         {
-                            if (consolidatedUpdatesList != null && consolidatedUpdatesList.Count > 0)
+                            if (downloadDestroyedUpdatesList != null && downloadDestroyedUpdatesList.Count > 0)
                             {
-                                foreach (Update update in consolidatedUpdatesList)
+                                foreach (Update update in downloadDestroyedUpdatesList)
                                 {
                                     if ((update != null) && (prerequisiteId == update.UpdateId))
                                     {
@@ -2080,11 +2080,11 @@ namespace Torlalor.UpdateManager.PushLib
         }
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void InsertIntoConsolidatedUpdatesList(Update update)
+        private void InsertIntoDownloadDestroyedUpdatesList(Update update)
         {
-            if (!consolidatedUpdatesList.Contains(update))
+            if (!downloadDestroyedUpdatesList.Contains(update))
             {
-                consolidatedUpdatesList.Add(update);
+                downloadDestroyedUpdatesList.Add(update);
             }
         }
 
@@ -2097,7 +2097,7 @@ namespace Torlalor.UpdateManager.PushLib
 		private static List<Update> destroyedUpdatesList = new List<Update>();	// Updates that failed to install
 																				// or exceeded their install attempts.
         //Updates whose download was destroyed; they don't get processed
-        private static List<Update> consolidatedUpdatesList = new List<Update>();
+        private static List<Update> downloadDestroyedUpdatesList = new List<Update>();
         private bool m_foundLockedProduct = false;
         #endregion
 
