@@ -266,8 +266,7 @@ namespace Torlalor.UpdateManager.PushLib
                     bool status = SetupRemoting();
                     if (status)
                     {
-                        bool fetchUpdates = false;
-                        fetchUpdates = SetupProxy();
+                        bool fetchUpdates = SetupProxy();
                         if (fetchUpdates)
                         {
                             bool shouldProcess = true;
@@ -2038,7 +2037,7 @@ namespace Torlalor.UpdateManager.PushLib
                     }
                     else
                     {
-                        shouldContinue = (true);
+                        shouldContinue = true;
                     }
                 }
                 else
@@ -2075,7 +2074,7 @@ namespace Torlalor.UpdateManager.PushLib
             }
             else
             {
-                shouldContinue = (true);
+                shouldContinue = true;
             }
         }
 

@@ -45,8 +45,7 @@ namespace Torlalor.UpdateManager.PushLib
                         formatter.Binder = new PushUpdateJobBinder();
                         while (memoryStream.Position != memoryStream.Length)
                         {
-                            Object deserializedObject = formatter.Deserialize(memoryStream);
-                            PushUpdateJob deserializedJob = deserializedObject as PushUpdateJob;
+                            PushUpdateJob deserializedJob = formatter.Deserialize(memoryStream) as PushUpdateJob;
                             this._jobs.Add(deserializedJob);
                             deserializedJob.AttemptToLoadJob(manager);
                         }
@@ -294,7 +293,7 @@ namespace Torlalor.UpdateManager.PushLib
                 throw new InvalidOperationException(StringResources.Entries.nFi63yeK2c(3202));
             }
 
-            return ((IEnumerator<PushUpdateJob>)this._jobs.GetEnumerator());
+            return this._jobs.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -304,7 +303,7 @@ namespace Torlalor.UpdateManager.PushLib
                 throw new InvalidOperationException(StringResources.Entries.nFi63yeK2c(3202));
             }
 
-            return ((System.Collections.IEnumerator)this._jobs.GetEnumerator());
+            return this._jobs.GetEnumerator();
         }
     }
 }
