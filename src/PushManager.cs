@@ -2091,14 +2091,11 @@ namespace Torlalor.UpdateManager.PushLib
 
         #region Instance Fields
 
-        #region Contribution Section
-
 		private static List<Update> destroyedUpdatesList = new List<Update>();	// Updates that failed to install
 																				// or exceeded their install attempts.
         //Updates whose download was destroyed; they don't get processed
         private static List<Update> downloadDestroyedUpdatesList = new List<Update>();
         private bool m_foundLockedProduct = false;
-        #endregion
 
         // Collection of jobs to download and install
 		private PushUpdateJobCache m_pushCollection;
